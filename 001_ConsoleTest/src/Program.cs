@@ -1,0 +1,42 @@
+using System;
+using Sylavel.Media.WaveSpectrum;
+
+namespace ConsoleTest
+{
+	class Program
+	{
+		/// <summary>
+		/// The main entry point for the application.
+		/// </summary>
+		[STAThread]
+		static void Main(string[] args)
+		{
+            Program p = new Program();
+            p.Run();
+        }
+
+        private void Run()
+        {
+            WaveInputAnalyzer analyzer = null;
+            try
+            {
+                analyzer = new WaveInputAnalyzer((EventHandler)null);
+                analyzer.MapFile(@"C:\Documents and Settings\sample.user\Desktop\test.mp3");
+                analyzer.Play();
+                Console.WriteLine("Listening...");
+                // Blocks until input arrives, keeping playback running until a key is pressed.
+                Console.Read();
+            }
+            finally
+            {
+                // Null until the constructor succeeds, so Stop runs only on an analyzer that was
+                // built, and still runs if MapFile or Play throws.
+                if (analyzer != null)
+                    analyzer.Stop();
+            }
+        }
+
+        private DateTime? next;
+        private int c;
+    }
+}
