@@ -12,16 +12,16 @@ namespace ConsoleTest
 		static void Main(string[] args)
 		{
             Program p = new Program();
-            p.Run();
+            p.Run(args);
         }
 
-        private void Run()
+        private void Run(string[] args)
         {
             WaveInputAnalyzer analyzer = null;
             try
             {
                 analyzer = new WaveInputAnalyzer((EventHandler)null);
-                analyzer.MapFile(@"C:\Documents and Settings\sample.user\Desktop\test.mp3");
+                analyzer.MapFile(args.Length > 0 ? args[0] : @"C:\Documents and Settings\sample.user\Desktop\test.mp3");
                 analyzer.Play();
                 Console.WriteLine("Listening...");
                 // Blocks until input arrives, keeping playback running until a key is pressed.

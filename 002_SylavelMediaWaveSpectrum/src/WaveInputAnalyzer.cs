@@ -5,6 +5,24 @@ namespace Sylavel.Media.WaveSpectrum
   {
     private unsafe CAudioDoc* audio = null;
     private EventHandler m_StatusChanged;
+    private StatusChangeCallback m_Callback;
+    /// <summary>
+    /// Creates the native document; statusChanged, when not null, is raised on each change of Status.
+    /// </summary>
+    public unsafe WaveInputAnalyzer(EventHandler statusChanged)
+    {
+      this.m_StatusChanged = statusChanged;
+      this.m_Callback = () => { if(this.m_StatusChanged != null) this.m_StatusChanged(this, EventArgs.Empty); };
+      this.audio = NativeAudio.NewAudioDoc(System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(this.m_Callback));
+    }
+    /// <summary>
+    /// Decodes an MP3 file into the document, stopping what plays.
+    /// </summary>
+    public unsafe void MapFile(string fileName)
+    {
+      if(this.audio == null) return;
+      NativeAudio.MapWaveFile((CAudioDoc*)(void*)this.audio, fileName);
+    }
     /// <summary>
     /// Frees the native document through QuitCaptureBySecond and then clears the field. Every other
     /// member checks for null, so after this they all become no-ops or return defaults.
