@@ -141,10 +141,10 @@ internal static unsafe class NativeAudio
       int count = (int)Math.Min(BlockFrames, doc->frames - pos);
       float gain = (doc->volume + 10000) / 10000f;
       for(int i = 0; i < count * doc->channels; i++) block[i] = doc->samples[pos * doc->channels + i] * gain;
-      for(int c = 0; c < 2; c++)
+      for(int c = 0; c < doc->channels; c++)
       {
         Array.Clear(channel);
-        for(int i = 0; i < count; i++) channel[i] = block[i * doc->channels + Math.Min(c, doc->channels - 1)];
+        for(int i = 0; i < count; i++) channel[i] = block[i * doc->channels + c];
         double[] magnitude = FftSharp.FFT.Magnitude(FftSharp.FFT.Forward(channel));
         for(int b = 0; b < 12; b++)
         {
@@ -153,6 +153,7 @@ internal static unsafe class NativeAudio
           doc->spectrum[c * 12 + b] = peak;
         }
       }
+      if(doc->channels == 1) new Span<double>(doc->spectrum, 12).CopyTo(new Span<double>(doc->spectrum + 12, 12));
       WaveOut.Write(block, count, doc->channels, doc->rate);
       Interlocked.CompareExchange(ref doc->current, pos + count, pos);
     }
