@@ -21,7 +21,7 @@ namespace Sylavel.Media.WaveSpectrum
     public unsafe void MapFile(string fileName)
     {
       if(this.audio == null) return;
-      NativeAudio.MapWaveFile((CAudioDoc*)(void*)this.audio, fileName);
+      NativeAudio.MapWaveFile(this.audio, fileName);
     }
     /// <summary>
     /// Frees the native document through QuitCaptureBySecond and then clears the field. Every other
@@ -32,14 +32,14 @@ namespace Sylavel.Media.WaveSpectrum
       CAudioDoc* localPDoc = this.audio;
       if(localPDoc != null)
       {
-        void* localLocal0 = NativeAudio.QuitCaptureBySecond((CAudioDoc*)(void*)localPDoc, 1);
+        NativeAudio.QuitCaptureBySecond(localPDoc, 1);
       }
       this.audio = null;
     }
     public unsafe void Play()
     {
       if(this.audio == null) return;
-      NativeAudio.StartProcessing((CAudioDoc*)(void*)this.audio);
+      NativeAudio.StartProcessing(this.audio);
     }
     /// <summary>
     /// Stop playing
@@ -47,7 +47,7 @@ namespace Sylavel.Media.WaveSpectrum
     public unsafe void Stop()
     {
       if(this.audio == null) return;
-      NativeAudio.OverAndStoped((CAudioDoc*)(void*)this.audio);
+      NativeAudio.OverAndStoped(this.audio);
     }
     /// <summary>
     /// Pause playing
@@ -55,24 +55,23 @@ namespace Sylavel.Media.WaveSpectrum
     public unsafe void Pause()
     {
       if(this.audio == null) return ;
-      NativeAudio.OverAndPaused((CAudioDoc*)(void*)this.audio);
+      NativeAudio.OverAndPaused(this.audio);
     }
     /// <summary>
     /// Calls QuitPlayback but keeps the pointer, so the document is only released by Dispose.
     /// </summary>
     public unsafe void Close() {
       if(this.audio == null)	return ;
-      NativeAudio.QuitPlayback((CAudioDoc*)(void*)this.audio);
+      NativeAudio.QuitPlayback(this.audio);
     }
     public unsafe double[][] CurrentSpectrum
     {
       get
       {
-        int i = 0;
         // Always returns two arrays of 12 bands: index 0 is channel 0 and index 1 is channel 1.
         // With no document every band is 0.
         double[][] spectrum = new double[][]{ new double[12], new double[12] };
-        for(i = 0; i < (int)12L; i++)
+        for(int i = 0; i < 12; i++)
         {
           double localLocalLeftDoubleValue;
           CAudioDoc* localLocal0 = this.audio;
@@ -80,22 +79,22 @@ namespace Sylavel.Media.WaveSpectrum
           // native call on a null pointer.
           if(localLocal0 != null)
           {
-            localLocalLeftDoubleValue = NativeAudio.getSpectumValue((CAudioDoc*)(void*)localLocal0, 0, i);
+            localLocalLeftDoubleValue = NativeAudio.getSpectumValue(localLocal0, 0, i);
           }
           else
           {
-            localLocalLeftDoubleValue = (double)0.0f;
+            localLocalLeftDoubleValue = 0.0;
           }
           spectrum[0][i] = localLocalLeftDoubleValue;
           double localLocalRightDoubleValue;
           CAudioDoc* localLocal1 = this.audio;
           if(localLocal1 != null)
           {
-            localLocalRightDoubleValue = NativeAudio.getSpectumValue((CAudioDoc*)(void*)localLocal1, 1, i);
+            localLocalRightDoubleValue = NativeAudio.getSpectumValue(localLocal1, 1, i);
           }
           else
           {
-            localLocalRightDoubleValue = (double)0.0f;
+            localLocalRightDoubleValue = 0.0;
           }
           spectrum[1][i] = localLocalRightDoubleValue;
         }
@@ -117,9 +116,8 @@ namespace Sylavel.Media.WaveSpectrum
         }
         else
         {
-          double localLocal0 = NativeAudio.getCurrentPlayTime((CAudioDoc*)(void*)this.audio);
           // The native time is in seconds, e.g. 90.5 gives 00:01:30.5.
-          System.TimeSpan localLocal1 = System.TimeSpan.FromSeconds((double)localLocal0);
+          System.TimeSpan localLocal1 = System.TimeSpan.FromSeconds(NativeAudio.getCurrentPlayTime(this.audio));
           localLocalResult = localLocal1;
         }
         System.TimeSpan localLocal2 = localLocalResult;
@@ -130,7 +128,7 @@ namespace Sylavel.Media.WaveSpectrum
         CAudioDoc* localLocal3 = this.audio;
         if(localLocal3 == null) return;
         // Seconds are passed with their fraction kept, from TotalSeconds.
-        NativeAudio.SetCurrentPlayTime((CAudioDoc*)(void*)localLocal3, value.TotalSeconds);
+        NativeAudio.SetCurrentPlayTime(localLocal3, value.TotalSeconds);
       }
     }
     /// <summary>
@@ -148,8 +146,7 @@ namespace Sylavel.Media.WaveSpectrum
         }
         else
         {
-          double localLocal0 = NativeAudio.getTotalPlayTime((CAudioDoc*)(void*)this.audio);
-          System.TimeSpan localLocal1 = System.TimeSpan.FromSeconds((double)localLocal0);
+          System.TimeSpan localLocal1 = System.TimeSpan.FromSeconds(NativeAudio.getTotalPlayTime(this.audio));
           localLocalResult = localLocal1;
         }
         System.TimeSpan localLocal2 = localLocalResult;
@@ -168,7 +165,7 @@ namespace Sylavel.Media.WaveSpectrum
         }
         else
         {
-          int localLocal0 = NativeAudio.getPlayStatus((CAudioDoc*)(void*)this.audio);
+          int localLocal0 = NativeAudio.getPlayStatus(this.audio);
           localLocalResult = localLocal0;
         }
         int localLocal1 = localLocalResult;
@@ -186,15 +183,13 @@ namespace Sylavel.Media.WaveSpectrum
         if(this.audio == null)
         {
           // With no native document the volume reads as standard (1.0), not silent.
-          localLocalResult = (double)1.0f;
+          localLocalResult = 1.0;
         }
         else
         {
-          int localLocal0 = NativeAudio.getVolumeValue((CAudioDoc*)(void*)this.audio);
-          int localLocal1 = localLocal0;
           // Native volume is an offset from 10000: native -10000 gives 0.0, 0 gives 1.0 and 10000
           // gives 2.0, so 1.0 is the standard level.
-          localLocalResult = (double)(localLocal1 + 10000) / (double)10000.0f;
+          localLocalResult = (NativeAudio.getVolumeValue(this.audio) + 10000) / 10000.0;
         }
         double localLocal2 = localLocalResult;
         return localLocal2;
@@ -205,7 +200,7 @@ namespace Sylavel.Media.WaveSpectrum
         if(localLocal3 == null) return;
         // Inverse of the getter, e.g. 0.5 maps to -5000; the cast truncates toward zero, so
         // fractions finer than 1/10000 are dropped.
-        NativeAudio.setVolumeValue((CAudioDoc*)(void*)localLocal3, (int) ((value * (double)10000.0f) - (double)10000.0f));
+        NativeAudio.setVolumeValue(localLocal3, (int)(value * 10000.0 - 10000.0));
       }
     }
     /// <summary>
