@@ -29,8 +29,8 @@ namespace ConsoleTest
             }
             finally
             {
-                // Null until the constructor succeeds, so Stop and Dispose run only on an analyzer
-                // that was built, and still run if MapFile or Play throws.
+                // Null until the constructor succeeds, so Stop runs only on an analyzer that was
+                // built, and still runs if MapFile or Play throws.
                 if (analyzer != null)
                 {
                     analyzer.Stop();
